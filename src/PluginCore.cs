@@ -541,7 +541,7 @@ namespace ColoHelper
 			spawns.Add(new Spawn(getArena(5), new string[] { "Gromnies" }, "Amethyst Gromnie"));
 
 			// Arena 6
-			spawns.Add(new Spawn(getArena(6), new string[] { "Mosswart Swamp Lord", "Mosswart Scavenger ", "Mosswart Scrounger" }));
+			spawns.Add(new Spawn(getArena(6), new string[] { "Mosswart Swamp Lord", "Mosswart Scavenger", "Mosswart Scrounger" }));
 			spawns.Add(new Spawn(getArena(6), new string[] { "Bokrok Lugian", "War Mattekar", "Gotrok Juggernaut" }));
 
 			// Arena 7
@@ -774,10 +774,10 @@ namespace ColoHelper
 		
 		void removeHud()
 		{
+			// Removing the HUD also ends the run, so both "/colo clear" and logoff stop the
+			// timer, with or without a HUD.
+			stopRun();
 			if (null != hud) {
-				// Removing the HUD also ends the run, so both "/colo clear" and logoff stop the
-				// timer.
-				stopRun();
 				hud.Dispose();
 				hud = null;
 			}
