@@ -21,7 +21,7 @@ namespace VirindiViewService
 		// The views open now, in the order they were made.
 		public static readonly List<HudView> Open = new List<HudView>();
 
-		public HudView(string title, int width, int height, ACImage background, bool hasScrollbars)
+		public HudView(string title, int width, int height, ACImage background, bool option)
 		{
 			Height = height;
 			Controls = new ViewControls();
