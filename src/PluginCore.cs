@@ -478,15 +478,15 @@ namespace ColoHelper
 			if (null == arenas)
 				initArenas();
 			
-			Arena n = null;
+			Arena arena = null;
 			foreach (Arena a in arenas) {
 				if (string.Format("Arena {0}", i).Equals(a.name)) {
-					n = a;
+					arena = a;
 					break;
 				}
 			}
 			
-			return n;
+			return arena;
 		}
 		
 		class Spawn
@@ -785,10 +785,10 @@ namespace ColoHelper
 		
 		TimeSpan getRemainingTime()
 		{
-			double currentRemainingTime = NOW - runStarted;
+			double elapsedTime = NOW - runStarted;
 			// Remaining time is 3600 minus the elapsed time. For example, a run started 3000 s ago
 			// has 600 s left, and the value goes negative after the hour.
-			return TimeSpan.FromSeconds(3600.0 - currentRemainingTime);
+			return TimeSpan.FromSeconds(3600.0 - elapsedTime);
 		}
 		
 		/// <summary>
