@@ -234,7 +234,7 @@ namespace ColoHelper
 				// Alert if:
 				// (1) Less than 10 minutes are left and the stop-watch is on a whole minute.
 				// (2) Less than 5 minutes are left and the stop-watch is on a half minute.
-				if (0 == ts.Seconds || (ts.TotalSeconds < 300.0 && 30 == ts.Seconds)) {
+				if (0 == ts.Seconds || (ts.TotalSeconds < WARN_BELOW_SECONDS && 30 == ts.Seconds)) {
 					string alertMessage = string.Format("TIME REMAINING: {0}", formatRemainingTime(ts));
 					// The leader sends the alert through the chat parser as a /f command. Everyone
 					// else gets a local chat line in color 6.
@@ -814,8 +814,7 @@ namespace ColoHelper
 		{
 			// This shows the reward and title listed for the previous arena. For example, in Arena
 			// 7 it reads "Arena 7 (500K, Gladiator)". Arena 1 shows its name alone.
-			string a = (null == lastArena) ? currentArena.name : string.Format("{0} ({1}, {2})", currentArena.name, lastArena.reward, lastArena.title);
-			return a;
+			return (null == lastArena) ? currentArena.name : string.Format("{0} ({1}, {2})", currentArena.name, lastArena.reward, lastArena.title);
 		}
 	}
 }
